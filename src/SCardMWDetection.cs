@@ -590,6 +590,7 @@ namespace RentaTro
                             // Cleared for each entry so that a platform set by an earlier,
                             // rejected entry is not reported.
                             jsMWPlatform = string.Empty;
+                            jsDetectedItems = 0;
 
                             // Name
                             jsMWName = ASCIIEncoding.ASCII.GetString(entry.ValueData);
