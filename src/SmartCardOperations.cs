@@ -18,14 +18,6 @@ using HANDLE = System.IntPtr;
 
 namespace RentaTro
 {
-    #region Internal classes
-    internal class SupportedSCardDetails
-    {
-        public SCardType Type { get; set; }
-        public SCardSupportedFeatures Features { get; set; }
-    };
-    #endregion
-
     #region smart card operations
 
     /// <summary>
