@@ -89,6 +89,11 @@ namespace RentaTro {
                 }
                 /* reset indices if case mismatch happens in between */
                 else if (j < remove.Length && srcBytes[i] != remove[j]) {
+                    // Resume one past the start of the broken match, so that an occurrence
+                    // starting inside it is found: {1,1,2} with pattern {1,2} gives {1}.
+                    if (j > 0) {
+                        i = sIndex;
+                    }
                     j = 0;
                     sIndex = 0;
                     eIndex = 0;
