@@ -148,9 +148,9 @@ namespace RentaTro
                 {
                     if (key != null)
                     {
-                        int found = 0;
-                        SearchKey(key, keyPath, search, ref found);
-                        if (found > 0)
+                        int resultsBefore = search.Results.Count;
+                        SearchKey(key, keyPath, search);
+                        if (search.Results.Count > resultsBefore)
                         {
                             retVal = RegSearchConstants.REGSRCH_FOUND;
                         }
@@ -214,7 +214,7 @@ namespace RentaTro
         /// Adds a result for this key when it matches, then walks its subkeys if asked. Returns
         /// true once FirstOnly is satisfied, which stops the walk.
         /// </summary>
-        private static bool SearchKey(RegistryKey key, string keyPath, SearchRegistryEntry search, ref int found)
+        private static bool SearchKey(RegistryKey key, string keyPath, SearchRegistryEntry search)
         {
             object data = key.GetValue(search.SearchValueName);
 
@@ -232,7 +232,6 @@ namespace RentaTro
                     if (match)
                     {
                         search.Results.Add(new SearchRegistryResultEntry { RegistryPath = keyPath, ValueData = bytes });
-                        found++;
                         if (search.FirstOnly)
                         {
                             return true;
@@ -248,7 +247,7 @@ namespace RentaTro
                 {
                     using (RegistryKey subKey = key.OpenSubKey(subKeyName))
                     {
-                        if (subKey != null && SearchKey(subKey, keyPath + "\\" + subKeyName, search, ref found))
+                        if (subKey != null && SearchKey(subKey, keyPath + "\\" + subKeyName, search))
                         {
                             return true;
                         }
