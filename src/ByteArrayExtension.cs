@@ -27,10 +27,13 @@ namespace RentaTro {
                 }
 
                 /* allocate memory to store byte array */
-                pBytes = Marshal.AllocHGlobal(bytes.Length);
+                pBytes = Marshal.AllocHGlobal(bytes.Length + sizeof(int));
 
                 /* copy bytes to memory block */
                 Marshal.Copy(bytes, 0, pBytes, bytes.Length);
+                // Four null bytes after the data end the text for either character size, even
+                // at an odd length, so the conversion never reads past the block.
+                Marshal.WriteInt32(pBytes, bytes.Length, 0);
 
                 /* convert to string */
                 strValue = Marshal.PtrToStringAuto(pBytes);

@@ -24,6 +24,8 @@ namespace RentaTro.Tests
             Assert.Equal(2, new byte[] { 9, 1, 2, 3, 2, 3 }.ByteArraySearch(new byte[] { 2, 3 }));
             Assert.Equal(-1, new byte[] { 9, 1, 2 }.ByteArraySearch(new byte[] { 2, 3 }));
             Assert.Equal("RentaTro", Encoding.ASCII.GetBytes("RentaTro\0").ToStringAuto());
+            // Without a terminator the text still ends with the array
+            Assert.Equal("RentaTro smart-card library", Encoding.ASCII.GetBytes("RentaTro smart-card library").ToStringAuto());
         }
 
         [Fact]
