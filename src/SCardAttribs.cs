@@ -740,9 +740,12 @@ namespace RentaTro
                                 _devInstIDSz = 0;
                             }
                         }
-                        // The returned size counts the terminating null, so one byte less is
-                        // decoded. A size of 20 decodes 19 characters.
-                        _strDevInstID = Encoding.ASCII.GetString(_devInstID, 0, (int)_devInstIDSz - 1);
+                        else
+                        {
+                            // The returned size counts the terminating null, so one byte less is
+                            // decoded. A size of 20 decodes 19 characters.
+                            _strDevInstID = Encoding.ASCII.GetString(_devInstID, 0, (int)_devInstIDSz - 1);
+                        }
                     }
                     else
                     {
@@ -891,70 +894,70 @@ namespace RentaTro
                     }
 
                     // SCARD_ATTR_CURRENT_BWT
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_BWT, out this._blockWaitingTime);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_BWT, out this._blockWaitingTime);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_CLK
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_CLK, out this._curClockRate);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_CLK, out this._curClockRate);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_CWT
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_CWT, out this._curCharWaitTime);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_CWT, out this._curCharWaitTime);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_D
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_D, out this._curBitRateConvFactor);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_D, out this._curBitRateConvFactor);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_EBC_ENCODING
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_EBC_ENCODING, out this._curEBCEnc);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_EBC_ENCODING, out this._curEBCEnc);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_F
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_F, out this._curClockConvFactor);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_F, out this._curClockConvFactor);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_IFSC
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSC, out this._curByteSzInfoCardSz);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSC, out this._curByteSzInfoCardSz);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_IFSD
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSD, out this._curByteSzInfoDeviceSz);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_IFSD, out this._curByteSzInfoDeviceSz);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_N
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_N, out this._curGuardTime);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_N, out this._curGuardTime);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_CURRENT_PROTOCOL_TYPE
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_PROTOCOL_TYPE, out this._curProtocolType);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_PROTOCOL_TYPE, out this._curProtocolType);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
@@ -969,28 +972,28 @@ namespace RentaTro
                     _currentProtocolTypeT1 = (((this._curProtocolType & 0x000FFFFF) & (uint)SCARD_PROTOCOLS.T1) == (uint)SCARD_PROTOCOLS.T1);
 
                     // SCARD_ATTR_CURRENT_W
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_W, out this._curWorkWaitTime);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_CURRENT_W, out this._curWorkWaitTime);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_DEFAULT_CLK
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEFAULT_CLK, out this._defaultClockRate);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEFAULT_CLK, out this._defaultClockRate);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_DEFAULT_DATA_RATE
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEFAULT_DATA_RATE, out this._defaultDataRate);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEFAULT_DATA_RATE, out this._defaultDataRate);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_DEVICE_FRIENDLY_NAME_A
-                    GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_DEVICE_FRIENDLY_NAME_A, out this._crdRdrFriendlyName);
+                    retVal = GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_DEVICE_FRIENDLY_NAME_A, out this._crdRdrFriendlyName);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBSTRINGFAILED, retVal);
@@ -1001,63 +1004,63 @@ namespace RentaTro
                     _crdRdrFriendlyName = _crdRdrFriendlyName.Trim('\0');
 
                     // SCARD_ATTR_DEVICE_UNIT
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEVICE_UNIT, out this._deviceUnitIndex);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_DEVICE_UNIT, out this._deviceUnitIndex);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_ICC_INTERFACE_STATUS
-                    GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_INTERFACE_STATUS, out this._interfaceStatus);
+                    retVal = GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_INTERFACE_STATUS, out this._interfaceStatus);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBBYTEFAILED, retVal);
                     }
 
                     // SCARD_ATTR_ICC_PRESENCE
-                    GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_PRESENCE, out this._cardPresence);
+                    retVal = GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_PRESENCE, out this._cardPresence);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBBYTEFAILED, retVal);
                     }
 
                     // SCARD_ATTR_ICC_TYPE_PER_ATR
-                    GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_TYPE_PER_ATR, out this._cardType);
+                    retVal = GetAttribByte(hCardContext, SCardAtrributes.SCARD_ATTR_ICC_TYPE_PER_ATR, out this._cardType);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBBYTEFAILED, retVal);
                     }
 
                     // SCARD_ATTR_MAX_CLK
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_CLK, out this._maxClockRate);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_CLK, out this._maxClockRate);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_MAX_DATA_RATE
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_DATA_RATE, out this._maxDataRate);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_DATA_RATE, out this._maxDataRate);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_MAX_IFSD
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_IFSD, out this._maxByteSzInfoDeviceSz);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_MAX_IFSD, out this._maxByteSzInfoDeviceSz);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_POWER_MGMT_SUPPORT
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_POWER_MGMT_SUPPORT, out this._powerMngmntSupport);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_POWER_MGMT_SUPPORT, out this._powerMngmntSupport);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
                     }
 
                     // SCARD_ATTR_PROTOCOL_TYPES
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_PROTOCOL_TYPES, out this._supportedProtocolTypes);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_PROTOCOL_TYPES, out this._supportedProtocolTypes);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
@@ -1071,7 +1074,7 @@ namespace RentaTro
                     _supportedProtocolTypeT1 = (((this._supportedProtocolTypes & 0x000FFFFF) & (uint)SCARD_PROTOCOLS.T1) == (uint)SCARD_PROTOCOLS.T1);
 
                     // SCARD_ATTR_VENDOR_IFD_SERIAL_NO
-                    GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_SERIAL_NO, out this._vendorIFDSerialNo);
+                    retVal = GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_SERIAL_NO, out this._vendorIFDSerialNo);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBSTRINGFAILED, retVal);
@@ -1081,7 +1084,7 @@ namespace RentaTro
                     _vendorIFDSerialNo = _vendorIFDSerialNo.Trim('\0');
 
                     // SCARD_ATTR_VENDOR_IFD_TYPE
-                    GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_TYPE, out this._vendorIFDType);
+                    retVal = GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_TYPE, out this._vendorIFDType);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBSTRINGFAILED, retVal);
@@ -1091,7 +1094,7 @@ namespace RentaTro
                     _vendorIFDType = _vendorIFDType.Trim('\0');
 
                     // SCARD_ATTR_VENDOR_IFD_VERSION
-                    GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_VERSION, out this._vendorIFDVersion);
+                    retVal = GetAttribDWORD(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_IFD_VERSION, out this._vendorIFDVersion);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBDWORDFAILED, retVal);
@@ -1102,7 +1105,7 @@ namespace RentaTro
                     _vendorIFDVersionString = string.Format("{0}.{1}.{2}", (_vendorIFDVersion & 0xFF000000) >> 24, (_vendorIFDVersion & 0x00FF0000) >> 16, _vendorIFDVersion & 0x0000FFFF);
 
                     // SCARD_ATTR_VENDOR_NAME
-                    GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_NAME, out this._vendorName);
+                    retVal = GetAttribString(hCardContext, SCardAtrributes.SCARD_ATTR_VENDOR_NAME, out this._vendorName);
                     if (retVal != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException(WinSCardAPIResources.GETATTRIBSTRINGFAILED, retVal);

@@ -109,6 +109,11 @@ namespace RentaTro.Tests
                 Assert.Equal(SCardFunctionReturnCodes.SCARD_S_SUCCESS, attribs.UpdateATRAndSCardInfo(hCard));
                 Assert.Equal(SCardFunctionReturnCodes.SCARD_S_SUCCESS, attribs.UpdateAttribs(hCard));
                 WinSCard.SCardDisconnect(hCard, WinSCard.SCARD_LEAVE_CARD);
+
+                // A redirected reader has no device instance id: its fallback id is set and its type id kept
+                var redirected = new SCardAttribs { CardReaderName = "Redirected Reader" };
+                Assert.Equal(SCardFunctionReturnCodes.SCARD_E_READER_UNAVAILABLE, redirected.UpdateDeviceInfo(hContext));
+                Assert.Equal(new object[] { @"PRD_SCRDR\Redirected Reader", (uint)SCardReaderType.SCARD_READER_TYPE_USB }, new object[] { redirected.StrDevInstID, redirected.CrdRdrTypeID });
             }
             finally
             {
@@ -133,6 +138,7 @@ namespace RentaTro.Tests
             WinSCard.SCardEstablishContext(WinSCard.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out hContext);
             WinSCard.SCardConnect(hContext, "OT Reader", WinSCard.SCARD_SHARE_SHARED, 3, out hCard, out protocol);
 
+            // The OT reader gives the channel id and characteristics, but none of the later attributes
             Assert.Equal(SCardFunctionReturnCodes.SCARD_E_UNSUPPORTED_FEATURE, new SCardAttribs().UpdateAttribs(hCard));
             Assert.Equal(SCardFunctionReturnCodes.SCARD_E_INVALID_PARAMETER, new SCardAttribs().UpdateAttribs(IntPtr.Zero));
             WinSCard.SCardReleaseContext(hContext);
