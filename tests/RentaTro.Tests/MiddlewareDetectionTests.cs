@@ -124,6 +124,10 @@ namespace RentaTro.Tests
             }
             twoItems.DeleteValue("DisplayVersion");
             Assert.Equal(CommonReturnCode.NOT_FOUND, SCardMWDetection.JSONRegistryMiddlewareDetection(search, out json));
+
+            // An incomplete entry does not keep the complete one after it from being detected
+            TestHost.AddUninstallEntry("{B}", "Classic Client 6.2 Patch 2 64 bits", "Gemalto", "6.2.0.2", 6, 2);
+            Assert.Equal(CommonReturnCode.SUCCESS, SCardMWDetection.JSONRegistryMiddlewareDetection(search, out json));
         }
 
         [Fact]
