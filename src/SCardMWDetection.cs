@@ -437,6 +437,7 @@ namespace RentaTro
                 search.PartialDisplayName = "IDEMIA Minidriver for PIV/CIV";
                 search.Publisher = "IDEMIA";
                 search.DisplayNameResultProcessor = _IDEMIAMWFunc;
+                search.DisplayVersionResultProcessor = _dvrpFunc;
 
                 returnCode = JSONRegistryMiddlewareDetection(search, out strLocalDetect);
 
@@ -594,7 +595,7 @@ namespace RentaTro
 
                             // Name
                             jsMWName = ASCIIEncoding.ASCII.GetString(entry.ValueData);
-                            jsMWName.Trim();
+                            jsMWName = jsMWName.Trim();
 
                             // With no name processor, every partial match is accepted and the
                             // platform stays empty.

@@ -205,6 +205,7 @@ namespace RentaTro
             IntPtr pMultiStr = IntPtr.Zero;
             string scRdrsNames = null;
             DWORD dwListLen = (DWORD)0;
+            SCardFunctionReturnCodes readerFailure = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             try
             {
@@ -278,6 +279,12 @@ namespace RentaTro
                                         // Reset to success
                                         rc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
                                     }
+                                    else
+                                    {
+                                        // Kept apart so that a later reader's success does not
+                                        // overwrite it.
+                                        readerFailure = rc;
+                                    }
                                 } // try
                                 catch (Exception ex)
                                 {
@@ -290,6 +297,9 @@ namespace RentaTro
                             scRdrsNames = scRdrsNames.Substring(index + 1, slen);
                         }
                     } // while
+
+                    if (readerFailure != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
+                        rc = readerFailure;
                 }
             }
             catch (Exception ex)
@@ -315,7 +325,7 @@ namespace RentaTro
                     frc = WinSCard.SCardFreeMemory(hContext, pMultiStr);
                     if (frc != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
-                        NLog.LogManager.GetCurrentClassLogger()?.Error("Failed during SCardFreeMemory - " + WinSCard.WinScardErrorString(rc));
+                        NLog.LogManager.GetCurrentClassLogger()?.Error("Failed during SCardFreeMemory - " + WinSCard.WinScardErrorString(frc));
                         // A free failure is reported only if nothing earlier failed, so the first
                         // error wins.
                         if (rc == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
