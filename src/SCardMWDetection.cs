@@ -306,8 +306,8 @@ namespace RentaTro
 
                         // Both counters must reach the number of keys, so the two keys have to
                         // agree. A mixed result counts as an internal error, not as "disabled".
-                        int succeddFEcount = 0;
-                        int succeddCHcount = 0;
+                        int enabledAtrCount = 0;
+                        int disabledAtrCount = 0;
                         
                         foreach (string item in baseRegKeys)
                         {
@@ -321,13 +321,13 @@ namespace RentaTro
                                 // A first byte of 0xFF on every key means enabled, and 0x3B on
                                 // every key means disabled. Any other first byte sets the error
                                 // flag.
-                                if ((char)outValue[0] == (char)'\xff')
+                                if (outValue[0] == 0xFF)
                                 {
-                                    succeddFEcount++;
+                                    enabledAtrCount++;
                                 }
-                                else if ((char)outValue[0] == (char)'\x3b')
+                                else if (outValue[0] == 0x3B)
                                 {
-                                    succeddCHcount++;
+                                    disabledAtrCount++;
                                 }
                                 else
                                     hasError = true;
@@ -338,12 +338,12 @@ namespace RentaTro
 
                         if (!hasError)
                         {
-                            if (succeddFEcount == baseRegKeys.Count)
+                            if (enabledAtrCount == baseRegKeys.Count)
                             {
                                 isSeries08Enabled = true;
                                 returnCode = CommonReturnCode.SUCCESS;
                             }
-                            else if (succeddCHcount == baseRegKeys.Count)
+                            else if (disabledAtrCount == baseRegKeys.Count)
                             {
                                 isSeries08Enabled = false;
                                 returnCode = CommonReturnCode.SUCCESS;
