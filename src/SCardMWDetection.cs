@@ -213,8 +213,7 @@ namespace RentaTro
 
                 if (returnCode == CommonReturnCode.SUCCESS)
                 {
-                    string serializedJson = outSerialized;
-                    Dictionary<string, Object> outDeserialized = ZeroDep.Json.Deserialize<Dictionary<string, object>>(serializedJson, new ZeroDep.JsonOptions { SerializationOptions = ZeroDep.JsonSerializationOptions.TimeSpanAsText }); ;
+                    Dictionary<string, Object> outDeserialized = ZeroDep.Json.Deserialize<Dictionary<string, object>>(outSerialized, new ZeroDep.JsonOptions { SerializationOptions = ZeroDep.JsonSerializationOptions.TimeSpanAsText });
 
                     foreach (KeyValuePair<string, Object> item in outDeserialized)
                     {
@@ -222,7 +221,7 @@ namespace RentaTro
                         // entries with any other value type are skipped.
                         if (item.Value.GetType() == typeof(Dictionary<string, Object>))
                         {
-                            SCardMiddlewareDetails o = (SCardMiddlewareDetails)ZeroDep.Json.ObjectFromJSONParsedDictionary<SCardMiddlewareDetails>((Dictionary<string, Object>)item.Value);
+                            SCardMiddlewareDetails o = ZeroDep.Json.ObjectFromJSONParsedDictionary<SCardMiddlewareDetails>((Dictionary<string, Object>)item.Value);
 
                             if (o != null)
                             {
