@@ -48,20 +48,20 @@ namespace RentaTro
 
             // Matches runs of non-dot characters, so empty parts vanish: "1..2.3.4" yields only
             // four pieces, "1", "2", "3" and "4".
-            string regList = @"[^.]{1,}";
+            string versionPartPattern = @"[^.]{1,}";
 
-            List<string> splList = new List<string>();
-            if (SplitString(__displayVersion, regList, ref splList) != CommonReturnCode.SUCCESS)
+            List<string> versionParts = new List<string>();
+            if (SplitString(__displayVersion, versionPartPattern, ref versionParts) != CommonReturnCode.SUCCESS)
             {
                 throw new CommonException("SplitString failed", returnCode);
             }
 
             // Fewer than four parts returns false and leaves build and revision unchanged, so the
             // caller keeps whatever values it already held.
-            if (splList.Count() >= 4)
+            if (versionParts.Count >= 4)
             {
-                __revision = splList[2];
-                __build = splList[3];
+                __revision = versionParts[2];
+                __build = versionParts[3];
                 bRetVal = true;
             }
             else
