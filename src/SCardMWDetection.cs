@@ -797,7 +797,7 @@ namespace RentaTro
         {
             CommonReturnCode returnCode = CommonReturnCode.SUCCESS;
             int retVal = 0;
-            string jsUUID = string.Empty;
+            string driverPackageId = string.Empty;
             string jsPlatform = string.Empty;
             StringBuilder jsDetected = new StringBuilder();
             List<string> serializedMWDetails = null;
@@ -858,7 +858,7 @@ namespace RentaTro
                             {
                                 // Only the first driver package id is used to build the
                                 // DriverStore folder name.
-                                jsUUID = driverPkgIds[0];
+                                driverPackageId = driverPkgIds[0];
 
                                 returnCode = RegistryUtilities.GetRegistryBinaryValue(search.BaseRegistryKey, e.RegistryPath, "InstallDate", null, out installDate);
 
@@ -874,37 +874,37 @@ namespace RentaTro
                                     }
                                 }
 
-                                var _sbDetails = new StringBuilder(512);
+                                var driverFilePath = new StringBuilder(512);
 
                                 // A zero result from SHGetFolderPath means success. On failure the
                                 // entry is skipped without logging anything.
-                                if (SHGetFolderPath(IntPtr.Zero, CSIDL_SYSTEM, IntPtr.Zero, 0, _sbDetails) == 0)
+                                if (SHGetFolderPath(IntPtr.Zero, CSIDL_SYSTEM, IntPtr.Zero, 0, driverFilePath) == 0)
                                 {
                                     try
                                     {
-                                        _sbDetails.Append("\\DriverStore\\FileRepository\\" + jsUUID);
+                                        driverFilePath.Append("\\DriverStore\\FileRepository\\" + driverPackageId);
                                         // Throws if the package folder is missing; the empty catch
                                         // below then skips this entry.
-                                        System.IO.File.GetAttributes(_sbDetails.ToString());
+                                        System.IO.File.GetAttributes(driverFilePath.ToString());
 
                                         // The DLL name is chosen from the OS bitness, not the
                                         // process bitness. jsPlatform keeps the last value set and
                                         // is shared by every emitted entry.
                                         if (Environment.Is64BitOperatingSystem)
                                         {
-                                            _sbDetails.Append(@"\CivMinidriver64.dll");
+                                            driverFilePath.Append(@"\CivMinidriver64.dll");
                                             jsPlatform = "64";
                                         }
                                         else
                                         {
                                             jsPlatform = "32";
-                                            _sbDetails.Append(@"\CivMinidriver.dll");
+                                            driverFilePath.Append(@"\CivMinidriver.dll");
                                         }
 
-                                        FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(_sbDetails.ToString());
+                                        FileVersionInfo verInfo = FileVersionInfo.GetVersionInfo(driverFilePath.ToString());
 
                                         if (onDetectedSCardDriver != null)
-                                            retVal = onDetectedSCardDriver(ref tag, _sbDetails.ToString(), verInfo);
+                                            retVal = onDetectedSCardDriver(ref tag, driverFilePath.ToString(), verInfo);
                                         else
                                             retVal = RegSearchConstants.REGSRCH_FOUND_CONTINUE;
 
