@@ -204,7 +204,7 @@ namespace RentaTro
             string readerName = string.Empty;
             IntPtr pMultiStr = IntPtr.Zero;
             string scRdrsNames = null;
-            DWORD dwListLen = (DWORD)0;
+            DWORD dwListLen = 0;
             SCardFunctionReturnCodes readerFailure = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             try
@@ -215,7 +215,7 @@ namespace RentaTro
                 // Start off with 'SCARD_AUTOALLOCATE'
 
                 // Prime the pump
-                dwListLen = DWORD.MaxValue;
+                dwListLen = WinSCard.SCARD_AUTOALLOCATE;
 
                 if (detectedReaderNames != null)
                 {
@@ -224,7 +224,7 @@ namespace RentaTro
                 else
                     detectedReaderNames = new List<string>();
 
-                // With the length primed to DWORD.MaxValue (SCARD_AUTOALLOCATE) WinSCard allocates
+                // With the length primed to SCARD_AUTOALLOCATE WinSCard allocates
                 // the buffer itself, which is why the finally frees it with SCardFreeMemory rather
                 // than Marshal.
                 rc = WinSCard.SCardListReaders(hContext, null, ref pMultiStr, ref dwListLen);
@@ -321,8 +321,7 @@ namespace RentaTro
                 // through the same context.
                 if (hContext != IntPtr.Zero && (pMultiStr != IntPtr.Zero))
                 {
-                    SCardFunctionReturnCodes frc = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-                    frc = WinSCard.SCardFreeMemory(hContext, pMultiStr);
+                    SCardFunctionReturnCodes frc = WinSCard.SCardFreeMemory(hContext, pMultiStr);
                     if (frc != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         NLog.LogManager.GetCurrentClassLogger()?.Error("Failed during SCardFreeMemory - " + WinSCard.WinScardErrorString(frc));
