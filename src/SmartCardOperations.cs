@@ -26,7 +26,7 @@ namespace RentaTro
     /// </summary>
     internal static class SmartCardOperations
     {
-        #region Membfer declarations
+        #region Member declarations
 
         public static object _guard = new object();
         public static readonly DetectedSCardMiddlewares _detectedMiddlewares = null;
