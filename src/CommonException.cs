@@ -50,7 +50,7 @@ namespace RentaTro {
             // Error Code: (0xXXXXXXXX) Name.".
             get {
                 string messageTx = string.Empty;
-                var function = _value;
+                var code = _value;
                 
                 /* Pass the input message as-is if available */
                 if (!string.IsNullOrEmpty(_commonMessage)) {
@@ -78,23 +78,23 @@ namespace RentaTro {
                 }
 
                 /* append common error code info */
-                if (function < 0) {
+                if (code < 0) {
                     // Negative codes are printed using their absolute value. Example: -5 is
                     // printed as 0x00000005 with the name of code 5.
-                    function = ((CommonReturnCode)(Math.Abs((int)function)));
+                    code = ((CommonReturnCode)(Math.Abs((int)code)));
                 }
 
                 /* Limit to the last valid enumeration value */
-                if ((int)function <= 57) {
+                if ((int)code <= 57) {
                     messageTx += string.Format("Common Error Code: (0x{0}) {1}.",
-                                                ((Int32)(function)).ToString("X8"),
-                                                function);
+                                                ((Int32)(code)).ToString("X8"),
+                                                code);
                 }
                 else {
                     // The hex part still shows the real value, while the name shows UNSUPPORTED.
                     // Example: 58 prints "(0x0000003A) UNSUPPORTED.".
                     messageTx += string.Format("Common Error Code: (0x{0}) {1}.",
-                                            ((Int32)(function)).ToString("X8"),
+                                            ((Int32)(code)).ToString("X8"),
                                             CommonReturnCode.UNSUPPORTED);
                 }
                 return messageTx;
