@@ -365,7 +365,7 @@ namespace RentaTro
 
                 crdRdrAttribs.UpdateDeviceInfo(hSCardContext);
 
-                NLog.LogManager.GetCurrentClassLogger()?.Info(string.Format("Reader Type : {0} ({1}).", WinSCard.SCardReadTypeToString((SCardReaderType)crdRdrAttribs.CrdRdrTypeID), crdRdrAttribs.CrdRdrTypeID));
+                NLog.LogManager.GetCurrentClassLogger()?.Info(string.Format("Reader Type : {0} ({1}).", WinSCard.SCardReaderTypeToString((SCardReaderType)crdRdrAttribs.CrdRdrTypeID), crdRdrAttribs.CrdRdrTypeID));
                 NLog.LogManager.GetCurrentClassLogger()?.Info("Reader Device Inst ID : " + crdRdrAttribs.StrDevInstID);
 
                 // Now check if the reader supports 'winscard.dll'

@@ -494,7 +494,7 @@ namespace RentaTro
         /// <summary>
         /// The reader type's name without its SCARD_READER_TYPE_ prefix, or UNKNOWN.
         /// </summary>
-        public static string SCardReadTypeToString(SCardReaderType readerType)
+        public static string SCardReaderTypeToString(SCardReaderType readerType)
         {
             return Enum.IsDefined(typeof(SCardReaderType), readerType) ? readerType.ToString().Replace("SCARD_READER_TYPE_", string.Empty) : "UNKNOWN";
         }

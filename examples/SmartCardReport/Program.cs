@@ -61,7 +61,7 @@ namespace SmartCardReport
             Console.WriteLine("  UpdateATRAndSCardInfo: {0}", attribs.UpdateATRAndSCardInfo(hCard));
             Console.WriteLine("  UpdateAttribs: {0}", attribs.UpdateAttribs(hCard));
 
-            Console.WriteLine("  reader type: {0}, instance id: {1}", WinSCard.SCardReadTypeToString((SCardReaderType)attribs.CrdRdrTypeID), attribs.StrDevInstID);
+            Console.WriteLine("  reader type: {0}, instance id: {1}", WinSCard.SCardReaderTypeToString((SCardReaderType)attribs.CrdRdrTypeID), attribs.StrDevInstID);
             Console.WriteLine("  ATR: {0}", attribs.ATRString);
             Console.WriteLine("  historical bytes: {0}", Utilities.ByteArrayToHexString(attribs.DecodedCardATR?.HistoricalBytes, " "));
             Console.WriteLine("  vendor: {0}, IFD type: {1}, IFD version: {2}, serial: {3}", attribs.VendorName, attribs.VendorIFDType, attribs.VendorIFDVersionString, attribs.VendorIFDSerialNo);
